@@ -21,7 +21,7 @@ internal static class Program
     /// This is the longest accepted input line in characters, not counting the newline and carriage
     /// return.
     /// </summary>
-    private const int ConsoleBufferSize = 16 * 1024;
+    private const int MaximumLineLength = 16 * 1024;
     private const int MaximumBindings = 128;
     private const int MaximumDescriptions = 1024;
 
@@ -189,9 +189,9 @@ internal static class Program
                 }
                 else if (value != '\r')
                 {
-                    // A line longer than ConsoleBufferSize stops reading altogether. The finally
+                    // A line longer than MaximumLineLength stops reading altogether. The finally
                     // block then posts WM_QUIT and the helper shuts down.
-                    if (current.Length >= ConsoleBufferSize) break;
+                    if (current.Length >= MaximumLineLength) break;
                     current.Append((char)value);
                 }
             }
