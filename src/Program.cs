@@ -46,7 +46,7 @@ internal static class Program
 
     private static readonly ConcurrentQueue<string> Commands = new ConcurrentQueue<string>();
     private static readonly Dictionary<int, string> Registered = new Dictionary<int, string>();
-    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024, RecursionLimit = 8 };
+    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = MaximumLineLength, RecursionLimit = 8 };
     private static string Generation;
     private static int NextKeyId = 1;
     private static uint ThreadId;
