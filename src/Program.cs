@@ -15,7 +15,7 @@ internal static class Program
     private const uint MOD_SHIFT = 0x0004;
     private const uint MOD_NOREPEAT = 0x4000;
     private const uint WM_HOTKEY = 0x0312;
-    private const uint WM_COMMAND = 0x8001;
+    private const uint WM_COMMAND_READY = 0x8001;
     private const uint WM_QUIT = 0x0012;
     /// <summary>
     /// This is the longest accepted input line in characters, not counting the newline and carriage
@@ -185,7 +185,7 @@ internal static class Program
                     current.Clear();
                     // Each complete line wakes the message loop, which drains every queued line in
                     // one pass.
-                    PostThreadMessage(ThreadId, WM_COMMAND, UIntPtr.Zero, IntPtr.Zero);
+                    PostThreadMessage(ThreadId, WM_COMMAND_READY, UIntPtr.Zero, IntPtr.Zero);
                 }
                 else if (value != '\r')
                 {
@@ -231,7 +231,7 @@ internal static class Program
             // GetMessage returns 0 on WM_QUIT and -1 on error, and either one ends the loop.
             while (GetMessage(out message, IntPtr.Zero, 0, 0) > 0)
             {
-                if (message.Id == WM_COMMAND)
+                if (message.Id == WM_COMMAND_READY)
                 {
                     string text;
                     while (Commands.TryDequeue(out text))
