@@ -91,7 +91,7 @@ internal static class Program
         while (PeekMessage(out discarded, IntPtr.Zero, WM_HOTKEY, WM_HOTKEY, 1)) { }
     }
 
-    private static bool Key(string value, out uint modifiers, out uint key)
+    private static bool TryParseBinding(string value, out uint modifiers, out uint key)
     {
         // MOD_NOREPEAT is always set, so holding a combination down reports a single press.
         // Modifiers must appear in the order Ctrl, Alt, Shift. Any other order leaves a prefix in
@@ -148,7 +148,7 @@ internal static class Program
         {
             // The whole list is checked before anything is touched, so one bad, non-string or
             // duplicate entry leaves the current set and generation unchanged and sends no reply.
-            if (!(item is string) || !unique.Add((string)item) || !Key((string)item, out modifiers, out key)) return;
+            if (!(item is string) || !unique.Add((string)item) || !TryParseBinding((string)item, out modifiers, out key)) return;
         }
 
         Clear(); // Nothing can activate a partially replaced set.
@@ -158,7 +158,7 @@ internal static class Program
         foreach (string item in keys)
         {
             uint itemModifiers, itemKey;
-            Key(item, out itemModifiers, out itemKey);
+            TryParseBinding(item, out itemModifiers, out itemKey);
             var id = NextKeyId++;
             // Ids wrap back to 1 after 0xBFFE and stay inside 1 to 0xBFFE, so every id passed to
             // RegisterHotKey is positive.
@@ -211,7 +211,7 @@ internal static class Program
             for (var index = 1; index < args.Length && index <= MaximumDescriptions; index++)
             {
                 uint modifiers, key;
-                var valid = Key(args[index], out modifiers, out key);
+                var valid = TryParseBinding(args[index], out modifiers, out key);
                 descriptions.Add(new { binding = args[index], valid = valid, modifiers = modifiers, key = key });
             }
             Send(descriptions);
