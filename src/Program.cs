@@ -120,7 +120,7 @@ internal static class Program
         return NamedKeys.TryGetValue(rest, out key);
     }
 
-    private static void Configure(Dictionary<string, object> command)
+    private static void HandleCommand(Dictionary<string, object> command)
     {
         object generationValue, keysValue;
         Guid ignored;
@@ -239,7 +239,7 @@ internal static class Program
                         try
                         {
                             var command = Json.Deserialize<Dictionary<string, object>>(text);
-                            if (command != null) Configure(command);
+                            if (command != null) HandleCommand(command);
                         }
                         catch { /* Bad client bytes never crash or widen hotkey ownership. */ }
                     }
