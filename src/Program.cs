@@ -160,7 +160,7 @@ internal static class Program
             uint itemModifiers, itemKey;
             TryParseBinding(item, out itemModifiers, out itemKey);
             var id = NextKeyId++;
-            // Ids wrap back to 1 after 0xBFFE and stay inside 1 to 0xBFFE, so every id passed to
+            // Ids wrap back to 1 after 0xBFFF and stay inside 1 to 0xBFFF, so every id passed to
             // RegisterHotKey is positive.
             if (NextKeyId > 0xBFFF) NextKeyId = 1;
             // Key code 0x7B, which is F12 by the 0x70 + n - 1 rule, never registers and always
